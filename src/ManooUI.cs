@@ -60,8 +60,8 @@ public static class ManooUI
             {
                 string[] kv = par.Split(new[] { ':' });
                 if (kv.Length != 2) continue;
-                string k = Limpia(kv[0].Trim().Trim(new[] { '{', '}', '"' }));
-                string v = Limpia(kv[1].Trim().Trim(new[] { '}', '"' }));
+                string k = Limpia(kv[0].Trim(new[] { '{', '}', '"', ' ', '\t', '\r', '\n' }));
+                string v = Limpia(kv[1].Trim(new[] { '}', '"', ' ', '\t', '\r', '\n' }));
                 if (Array.IndexOf(CLAVES, k) < 0) continue;
                 if (v == "true") res[k] = true;
                 else if (v == "false") res[k] = false;
@@ -474,6 +474,7 @@ public static class ManooUI
             idioma = IdiomaEfectivo(ajustes);
             foreach (string c in new[] { "voz", "cursor", "dividir", "zoom", "pausa" })
                 encendidos[c] = ajustes.ContainsKey(c) && ajustes[c] is bool && (bool)ajustes[c];
+            enPausa = encendidos["pausa"];
             ultimoTextoAjustes = LeerTexto(ARCHIVO_AJUSTES);
             ultimoTextoPosicion = LeerTexto(ARCHIVO_POSICION);
 
@@ -545,7 +546,8 @@ public static class ManooUI
             }
 
             int semi = ancho + 16;
-            int cantidad = compacta ? 2 : claves.Length + 2;
+            /* Expandida: la mano, el título, los cinco interruptores, ✕ y – */
+            int cantidad = compacta ? 2 : claves.Length + 4;
 
             int alto = 8 + cantidad * 26 + (cantidad - 1) * 4 + 8;
             ClientSize = new Size(semi, alto);
@@ -558,6 +560,7 @@ public static class ManooUI
 
             if (!compacta)
             {
+                filaY -= 30; /* la fila del título */
                 foreach (string clave in claves)
                 {
                     object[] def = null;
@@ -569,6 +572,7 @@ public static class ManooUI
                 }
                 zonas.Add(new Zona { Clave = "_cerrar", Texto = "✕", Pista = Texto(idioma, 4),
                     Caja = new Rectangle(cerradoX, filaY, ancho, 24) });
+                filaY -= 30;
             }
 
             int filaChico = compacta ? 8 : filaY;
@@ -715,7 +719,7 @@ public static class ManooUI
                 foreach (string c in new[] { "voz", "cursor", "dividir", "zoom", "pausa" })
                     encendidos[c] = ajustes.ContainsKey(c) && ajustes[c] is bool && (bool)ajustes[c];
                 enPausa = encendidos["pausa"];
-                if (cambioIdioma) { Acomodar(); AcomodarYColocar(); } else Invalidate();
+                if (cambioIdioma) AcomodarYColocar(); else Invalidate();
             }
 
             string textoPosicion = LeerTexto(ARCHIVO_POSICION);
@@ -723,7 +727,7 @@ public static class ManooUI
             {
                 ultimoTextoPosicion = textoPosicion;
                 bool nuevaChica = LeerCompacta();
-                if (nuevaChica != compacta) { compacta = nuevaChica; Acomodar(); AcomodarYColocar(); }
+                if (nuevaChica != compacta) { compacta = nuevaChica; AcomodarYColocar(); }
             }
 
             if (!HayManoo()) { Traza("salgo: ya no hay ningún Manoo corriendo"); Close(); }
@@ -779,7 +783,15 @@ public static class ManooUI
             x = Math.Min(Math.Max(x, area.left), area.right - ClientSize.Width);
             y = Math.Min(Math.Max(y, area.top), area.bottom - ClientSize.Height);
             Location = new Point(x, y);
-            ancladaAbajo = y + ClientSize.Height / 2 > area.top + (area.bottom - area.top) / 2;
+            Anclar();
+        }
+
+        /* Anclada abajo cuando su centro queda en la mitad de abajo del área */
+        void Anclar()
+        {
+            RECT area;
+            if (!AreaDeTrabajo(out area)) { area.left = 0; area.top = 0; area.right = GetSystemMetrics(0); area.bottom = GetSystemMetrics(1); }
+            ancladaAbajo = Top + ClientSize.Height / 2 > area.top + (area.bottom - area.top) / 2;
         }
 
         /* Abajo es el sitio por defecto: si lo está ocupando al irse a la
@@ -794,9 +806,11 @@ public static class ManooUI
                 area.right = GetSystemMetrics(0);
                 area.bottom = GetSystemMetrics(1);
             }
+            /* La distancia al borde de abajo se toma antes de cambiar el tamaño */
+            int abajo = area.bottom - (Top + Height);
+            Acomodar();
             if (ancladaAbajo)
             {
-                int abajo = area.bottom - (Top + Height);
                 Location = new Point(Left, Math.Max(area.top, area.bottom - abajo - ClientSize.Height));
             }
         }
@@ -870,7 +884,7 @@ public static class ManooUI
             if (z.Clave == "_chico")
             {
                 compacta = !compacta;
-                Acomodar(); AcomodarYColocar();
+                AcomodarYColocar();
                 GuardarPosicion();
                 return;
             }
@@ -906,7 +920,7 @@ public static class ManooUI
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
-            if (arrastrando) { arrastrando = false; GuardarPosicion(); }
+            if (arrastrando) { arrastrando = false; Anclar(); GuardarPosicion(); }
         }
 
         void CerrarBarra()
