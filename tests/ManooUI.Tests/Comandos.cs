@@ -152,6 +152,8 @@ public class Comandos
         using (var vigilar = new Programa("vigilar"))
         {
             vigilar.Esperar("\"vigilando\":true");
+            /* Toma la posición de partida justo después de su primera línea */
+            Thread.Sleep(300);
             Programa.X("xdotool", "mousemove 123 321");
             Assert.Contains("\"x\":123,\"y\":321", vigilar.Esperar("\"mouse\""));
             Programa.X("xdotool", "mousedown 3");
