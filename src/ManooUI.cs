@@ -408,6 +408,7 @@ public static class ManooUI
         string ultimoTextoAjustes = "";
         string ultimoTextoPosicion = "";
         string zonaBajoCursor = null;
+        readonly ToolTip pista = new ToolTip();
         bool arrastrando = false;
         Point dondeAgarre;
         /* Abajo es la posición por defecto y el lugar a que vuelve la
@@ -911,8 +912,7 @@ public static class ManooUI
             if (clave != zonaBajoCursor)
             {
                 zonaBajoCursor = clave;
-                ToolTip tip = new ToolTip();
-                tip.SetToolTip(this, z == null ? Texto(idioma, 0) : z.Pista);
+                pista.SetToolTip(this, z == null ? Texto(idioma, 0) : z.Pista);
             }
             Cursor = z == null ? Cursors.SizeAll : Cursors.Hand;
         }
@@ -1119,6 +1119,7 @@ public static class ManooUI
         public static string ArchivoDeRespuesta;
         Label cuenta;
         int restantes;
+        bool respondida = false;
 
         public Permiso(string app, int segundos)
         {
@@ -1190,6 +1191,7 @@ public static class ManooUI
 
         void Terminar(bool permitido)
         {
+            respondida = true;
             string respuesta = "{\"ok\":true,\"permitido\":" + (permitido ? "true" : "false") + "}";
             EscribirLinea(respuesta);
             AnotarRespuesta(respuesta);
@@ -1213,6 +1215,15 @@ public static class ManooUI
             TopMost = true;
             Activate();
             EscribirLinea("{\"ok\":true,\"listo\":true}");
+        }
+
+        /* Cerrarla con la ✕ de la ventana es rechazar: se responde y luego se cierra */
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            base.OnFormClosing(e);
+            if (respondida) return;
+            e.Cancel = true;
+            BeginInvoke(new MethodInvoker(delegate { Terminar(false); }));
         }
     }
 }

@@ -22,6 +22,12 @@ public class Comandos
         return Regex.Match(arbol, geometria).Value;
     }
 
+    /* Las ventanas de primer nivel en la pantalla */
+    static int Hijos()
+    {
+        return int.Parse(Regex.Match(Programa.X("xwininfo", "-root -tree"), "(\\d+) children").Groups[1].Value);
+    }
+
     [Fact]
     public void BarraSeExpandeSeMinimizaYSeCierraEnSuSitio()
     {
@@ -34,6 +40,17 @@ public class Comandos
             Assert.Equal(7, Num(pos, "x"));
             Assert.Equal(30, Num(pos, "abajo"));
             int centro = 7 + Num(pos, "w") / 2;
+
+            /* Ir y venir entre zonas deja una sola ventana de pista */
+            int ventanas = Hijos();
+            for (int i = 0; i < 5; i++)
+            {
+                Programa.X("xdotool", "mousemove " + centro + " " + (Num(pos, "y") + 20));
+                Thread.Sleep(100);
+                Programa.X("xdotool", "mousemove " + centro + " " + (Num(pos, "y") + 3));
+                Thread.Sleep(100);
+            }
+            Assert.InRange(Hijos(), ventanas, ventanas + 1);
 
             /* «+» arriba: crece hacia arriba y su borde de abajo no se mueve */
             Programa.Clic(centro, Num(pos, "y") + 20);
@@ -143,6 +160,21 @@ public class Comandos
         {
             Assert.Equal("{\"ok\":true,\"permitido\":false}", permiso.Esperar("permitido"));
             Assert.Equal(0, permiso.Salida());
+        }
+    }
+
+    [Fact]
+    public void PermisoCerradoConLaVentanaSeRechaza()
+    {
+        string config = Programa.NuevaCarpeta();
+        string archivo = Path.Combine(config, "permiso.json");
+        using (var permiso = new Programa(config, new[] { "permiso", "--app", "Notas", "--archivo", archivo }))
+        {
+            permiso.Esperar("\"listo\"");
+            Programa.CerrarVentana(EsperarVentana("0x[0-9a-f]+(?=.*470x190)"));
+            Assert.Equal("{\"ok\":true,\"permitido\":false}", permiso.Esperar("permitido"));
+            Assert.Equal(0, permiso.Salida());
+            Assert.Contains("\"permitido\":false", File.ReadAllText(archivo));
         }
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -104,6 +105,25 @@ sealed class Programa : IDisposable
             p.WaitForExit();
             return salida;
         }
+    }
+
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr nombre);
+    [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr pantalla, string nombre, bool siExiste);
+    [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr pantalla, IntPtr ventana, bool propagar, IntPtr mascara, long[] evento);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr pantalla);
+
+    /* Lo que manda la ✕ del gestor de ventanas: un ClientMessage WM_DELETE_WINDOW */
+    public static void CerrarVentana(string id)
+    {
+        IntPtr pantalla = XOpenDisplay(IntPtr.Zero);
+        long ventana = Convert.ToInt64(id, 16);
+        /* XClientMessageEvent en 64 bits: type, serial, send_event, display, window, message_type, format, data */
+        long[] evento = new long[24];
+        evento[0] = 33; evento[4] = ventana; evento[6] = 32;
+        evento[5] = (long)XInternAtom(pantalla, "WM_PROTOCOLS", false);
+        evento[7] = (long)XInternAtom(pantalla, "WM_DELETE_WINDOW", false);
+        XSendEvent(pantalla, (IntPtr)ventana, false, IntPtr.Zero, evento);
+        XCloseDisplay(pantalla);
     }
 
     public static void Clic(int x, int y)
