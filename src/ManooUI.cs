@@ -546,39 +546,39 @@ public static class ManooUI
                 }
             }
 
-            int semi = ancho + 16;
+            int anchoVentana = ancho + 2 * MARCO;
             /* Expandida: la mano, el título, los cinco interruptores, ✕ y – */
             int cantidad = compacta ? 2 : claves.Length + 4;
 
-            int alto = 8 + cantidad * 26 + (cantidad - 1) * 4 + 8;
-            ClientSize = new Size(semi, alto);
+            int alto = MARCO + cantidad * FILA + (cantidad - 1) * HUECO + MARCO;
+            ClientSize = new Size(anchoVentana, alto);
 
-            int filaY = alto - 8 - 26;
-            int cerradoX = (semi - ancho) / 2;
+            int filaY = alto - MARCO - FILA;
+            int centradoX = (anchoVentana - ancho) / 2;
 
-            zonas.Add(new Zona { Clave = "_mano", EsMano = true, Caja = new Rectangle(cerradoX, filaY, ancho, 26) });
-            filaY -= 30;
+            zonas.Add(new Zona { Clave = "_mano", EsMano = true, Caja = new Rectangle(centradoX, filaY, ancho, FILA) });
+            filaY -= FILA + HUECO;
 
             if (!compacta)
             {
-                filaY -= 30; /* la fila del título */
+                filaY -= FILA + HUECO; /* la fila del título */
                 foreach (string clave in claves)
                 {
                     object[] def = null;
                     foreach (object[] d in DEFINICION) if ((string)d[0] == clave) def = d;
                     zonas.Add(new Zona { Clave = clave, Texto = ((string[])def[2])[indice],
                         Pista = ((string[])def[3])[indice], Rojo = (bool)def[4],
-                        Caja = new Rectangle(cerradoX, filaY, ancho, 24) });
-                    filaY -= 30;
+                        Caja = new Rectangle(centradoX, filaY, ancho, 24) });
+                    filaY -= FILA + HUECO;
                 }
                 zonas.Add(new Zona { Clave = "_cerrar", Texto = "✕", Pista = Texto(idioma, 4),
-                    Caja = new Rectangle(cerradoX, filaY, ancho, 24) });
-                filaY -= 30;
+                    Caja = new Rectangle(centradoX, filaY, ancho, 24) });
+                filaY -= FILA + HUECO;
             }
 
-            int filaChico = compacta ? 8 : filaY;
+            int filaChico = compacta ? MARCO : filaY;
             zonas.Add(new Zona { Clave = "_chico", Texto = compacta ? "+" : "–",
-                Pista = Texto(idioma, compacta ? 2 : 1), Caja = new Rectangle(cerradoX, filaChico, ancho, 24) });
+                Pista = Texto(idioma, compacta ? 2 : 1), Caja = new Rectangle(centradoX, filaChico, ancho, 24) });
 
             Invalidate();
         }
