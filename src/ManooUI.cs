@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -764,7 +763,6 @@ public static class ManooUI
                 if (!string.IsNullOrEmpty(txt))
                 {
                     /* El tamaño de la ventana lo pone Acomodar, no el archivo */
-                    x = area.left + 7;
                     /* La referencia es el borde de abajo */
                     int abajoGuardado = Entero(txt, "abajo", -1);
                     if (abajoGuardado >= 0 && abajoGuardado <= (area.bottom - area.top) - ClientSize.Height)
@@ -1093,10 +1091,9 @@ public static class ManooUI
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            string f;
             try
             {
-                f = Path.Combine(Barra.RaizDeAssets(), "cursor-frame-" + cuadro + ".png");
+                string f = Path.Combine(Barra.RaizDeAssets(), "cursor-frame-" + cuadro + ".png");
                 if (File.Exists(f))
                 {
                     using (Image img = Image.FromFile(f)) g.DrawImage(img, 0, 0, ClientSize.Width, ClientSize.Height);
